@@ -115,9 +115,9 @@ public class PluginTaskStrategy : IPluginTaskStrategy
          {
             // Every address is scraped on every port of the subset, so 2 addresses and 3 ports
             // give 6 requests.
-            foreach (var address in subset.Addresses)
+            foreach (var address in subset.Addresses ?? [])
             {
-               foreach (var port in subset.Ports)
+               foreach (var port in subset.Ports ?? [])
                {
                   _logger.LogInformation(
                      $"Getting endpoint metrics for {endpoint.Metadata.Name} from namespace: {endpoint.Metadata.NamespaceProperty} {scrapeConfig.Scheme}://{address.Ip}:{port.Port}/{scrapeConfig.MetricsPath}...");
@@ -132,8 +132,7 @@ public class PluginTaskStrategy : IPluginTaskStrategy
                         jobName: scrapeConfig.JobName, namespaceName: endpoint.Metadata.NamespaceProperty,
                         customlabels: scrapeConfig.CustomLabels);
                   var metricsCount = writeRequest.Timeseries.Count;
-                  // An empty result pushes nothing, though the processor throws rather than
-                  // returning an empty request.
+                  // An empty result, a body with no metric line, pushes nothing.
                   if (metricsCount == 0) continue;
 
                   _logger.LogInformation(

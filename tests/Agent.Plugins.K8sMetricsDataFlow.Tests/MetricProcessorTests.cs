@@ -41,8 +41,8 @@ public class MetricProcessorTests
     }
 
     [Fact]
-    public void Process_ThrowsWhenTheBodyHasNoMetricLine()
+    public void Process_GivesAnEmptyRequestWhenTheBodyHasNoMetricLine()
     {
-        Assert.Throws<Exception>(() => new MetricProcessor().Process("# HELP up Up.\n# TYPE up gauge\n\n"));
+        Assert.Empty(new MetricProcessor().Process("# HELP up Up.\n# TYPE up gauge\n\n").Timeseries);
     }
 }

@@ -101,7 +101,8 @@ public sealed class PluginTaskStrategyTests : IDisposable
         const string oneTarget = """[{"addresses":[{"ip":"127.0.0.1"}],"ports":[{"port":10250}]}]""";
         _cluster.Routes["/api/v1/endpoints"] = (200, $$"""
             {"items":[
-              {"metadata":{"name":"web","namespace":"prod"},"subsets":[{"addresses":[{"ip":"127.0.0.1"},{"ip":"127.0.0.2"}],
+              {"metadata":{"name":"web","namespace":"prod"},"subsets":[{"notReadyAddresses":[{"ip":"127.0.0.9"}],
+                "ports":[{"port":1}]},{"addresses":[{"ip":"127.0.0.9"}]},{"addresses":[{"ip":"127.0.0.1"},{"ip":"127.0.0.2"}],
                 "ports":[{"port":10250},{"port":{{port}}}]}]},
               {"metadata":{"name":"db","namespace":"prod"},"subsets":{{oneTarget}}},
               {"metadata":{"name":"web","namespace":"dev"},"subsets":{{oneTarget}}}]}
@@ -154,13 +155,17 @@ public sealed class PluginTaskStrategyTests : IDisposable
     }
 
     [Fact]
-    public async Task Run_SkipsATargetAnswering500AndScrapesTheNext()
+    public async Task Run_SkipsATargetAnswering500OrNoMetricLineAndScrapesTheNext()
     {
         _cluster.Routes["/api/v1/nodes"] = (200, Nodes);
         _cluster.Routes["/broken"] = (500, "");
+        _cluster.Routes["/empty"] = (200, "# HELP up Up.\n");
         _cluster.Routes["/metrics"] = (200, "up 1\n");
 
-        await Run(Variables($$"""{"jobName":"broken","jobKind":"NodeSearch","metricsPath":"broken"},{{NodeJob}}"""));
+        await Run(Variables($$"""
+            {"jobName":"broken","jobKind":"NodeSearch","metricsPath":"broken"},
+            {"jobName":"empty","jobKind":"NodeSearch","metricsPath":"empty"},{{NodeJob}}
+            """));
 
         var series = Assert.Single(Decode(Assert.Single(_collector.Requests)).Timeseries);
         Assert.Equal("nodes", Labels(series)["job"]);

@@ -83,9 +83,8 @@ public class MetricProcessor : IMetricProcessor
 
       if (writeRequest.Timeseries is null || !writeRequest.Timeseries.Any())
       {
-         // Output with no parsable metric lines raises an error instead of returning an empty
-         // request.
-         throw new Exception("Processing error. The timeseries collection can't be null or empty.");
+         // Output with no parsable metric lines gives an empty request, which callers skip.
+         return writeRequest;
       }
 
       return writeRequest;
