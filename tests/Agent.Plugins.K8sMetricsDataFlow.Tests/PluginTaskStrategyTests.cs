@@ -1,3 +1,8 @@
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using Agent.Plugins.K8sMetricsDataFlow.Configuration;
@@ -123,6 +128,61 @@ public sealed class PluginTaskStrategyTests : IDisposable
             Assert.Equal("web", labels["meta_endpoint"]);
             Assert.Equal("prod", labels["meta_namespace"]);
         });
+    }
+
+    [Fact]
+    public async Task NodeSearch_TrustsAnHttpsTargetOnlyThroughTheScrapeConfigsCaFile()
+    {
+        X509Certificate2 Ca(string name) => new CertificateRequest($"CN={name}", ECDsa.Create(), HashAlgorithmName.SHA256)
+            { CertificateExtensions = { new X509BasicConstraintsExtension(true, false, 0, true) } }
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var ca = Ca("test-ca");
+        using var otherCa = Ca("other-ca");
+        var key = ECDsa.Create();
+        var request = new CertificateRequest("CN=node-c", key, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Parse("127.0.0.3"));
+        request.CertificateExtensions.Add(names.Build());
+        using var serverCert = request.Create(ca, ca.NotBefore, ca.NotAfter, new byte[] {1}).CopyWithPrivateKey(key);
+        var listener = new TcpListener(IPAddress.Parse("127.0.0.3"), 10250);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var tcp = await listener.AcceptTcpClientAsync();
+                try
+                {
+                    await using var tls = new SslStream(tcp.GetStream());
+                    await tls.AuthenticateAsServerAsync(serverCert);
+                    var reader = new StreamReader(tls);
+                    while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+                    await tls.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 5\r\nConnection: close\r\n\r\nup 1\n"u8.ToArray());
+                }
+                catch (Exception) { }
+            }
+        });
+        _cluster.Routes["/api/v1/nodes"] = (200, """
+            {"items":[{"metadata":{"name":"node-c"},"status":{"addresses":[{"type":"InternalIP","address":"127.0.0.3"}]}}]}
+            """);
+        var caFile = Path.GetTempFileName();
+        try
+        {
+            foreach (var trusted in new[] {otherCa, ca})
+            {
+                await File.WriteAllBytesAsync(caFile, trusted.Export(X509ContentType.Cert));
+                await Run(Variables($$$"""
+                    {"jobName":"nodes","jobKind":"NodeSearch","scheme":"https","tlsConfig":{"caFile":{{{JsonSerializer.Serialize(caFile)}}}}}
+                    """));
+            }
+        }
+        finally
+        {
+            listener.Stop();
+            File.Delete(caFile);
+        }
+
+        Assert.Equal("127.0.0.3:10250", Labels(Assert.Single(Decode(Assert.Single(_collector.Requests)).Timeseries))["instance"]);
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -32,7 +33,7 @@ public class K8sHttpService : IK8sHttpService
 
     public async Task<V1NodeList> GetNodeList(Config config, CancellationToken cancellationToken)
     {
-        var client = new HttpClient(ConfigureHttpClientHandler(config.TlsConfig, config.FollowRedirects, config.Proxy), false);
+        using var client = new HttpClient(ConfigureHttpClientHandler(config.TlsConfig, config.FollowRedirects, config.Proxy), true);
 
         client.BaseAddress = new Uri($"{config.ApiUri}:{config.ApiPort}");
         client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -57,7 +58,7 @@ public class K8sHttpService : IK8sHttpService
 
     public async Task<V1ServiceList> GetServiceList(Config config, CancellationToken cancellationToken)
     {
-        var client = new HttpClient(ConfigureHttpClientHandler(config.TlsConfig, config.FollowRedirects, config.Proxy), false);
+        using var client = new HttpClient(ConfigureHttpClientHandler(config.TlsConfig, config.FollowRedirects, config.Proxy), true);
 
         client.BaseAddress = new Uri($"{config.ApiUri}:{config.ApiPort}");
         client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -82,7 +83,7 @@ public class K8sHttpService : IK8sHttpService
 
     public async Task<V1EndpointsList> GetEndpointsList(Config config, CancellationToken cancellationToken)
     {
-        var client = new HttpClient(ConfigureHttpClientHandler(config.TlsConfig, config.FollowRedirects, config.Proxy), false);
+        using var client = new HttpClient(ConfigureHttpClientHandler(config.TlsConfig, config.FollowRedirects, config.Proxy), true);
 
         client.BaseAddress = new Uri($"{config.ApiUri}:{config.ApiPort}");
         client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -108,7 +109,7 @@ public class K8sHttpService : IK8sHttpService
     public async Task<string?> GetMetrics(ScrapeConfig config, string baseAddress, int port, CancellationToken cancellationToken)
     {
         var handler = ConfigureHttpClientHandler(config.TlsConfig, config.FollowRedirects, config.Proxy);
-        var client = new HttpClient(handler, false);
+        using var client = new HttpClient(handler, true);
 
         client.BaseAddress = new Uri($"{config.Scheme}://{baseAddress}:{port}");
         client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -130,7 +131,7 @@ public class K8sHttpService : IK8sHttpService
 
             return await response.Content.ReadAsStringAsync(cancellationToken);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.LogInformation($"Exception while request {client.BaseAddress}. {ex.Message}");
         }
@@ -157,7 +158,14 @@ public class K8sHttpService : IK8sHttpService
             handler.SslProtocols = SslProtocols.Tls12;
             try
             {
-                handler.ClientCertificates.Add(new X509Certificate2(tlsConfig.CaFile));
+                var caCertificate = new X509Certificate2(tlsConfig.CaFile);
+                handler.ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) =>
+                {
+                    if (cert is null || chain is null || (sslPolicyErrors & ~SslPolicyErrors.RemoteCertificateChainErrors) != 0) return false;
+                    chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                    chain.ChainPolicy.CustomTrustStore.Add(caCertificate);
+                    return chain.Build(cert);
+                };
             }
             catch (Exception ex)
             {

@@ -36,8 +36,8 @@ public class MetricsDataCollectorApiHttpService : IMetricsDataCollectorApiHttpSe
         client.DefaultRequestHeaders.TryAddWithoutValidation(Configuration.Constants.UserspaceHeader, userspaceId.ToString());
         client.DefaultRequestHeaders.TryAddWithoutValidation(Configuration.Constants.StreamKeyHeader, streamKey);
 
-        var result = await client.PostAsync(metricDataApiUrl, encodedContent,
-            new CancellationTokenSource(_defaultTimeout).Token);
+        using var timeout = new CancellationTokenSource(_defaultTimeout);
+        using var result = await client.PostAsync(metricDataApiUrl, encodedContent, timeout.Token);
 
         result.EnsureSuccessStatusCode();
     }
