@@ -1,3 +1,4 @@
+using Agent.Plugins.K8sMetricsDataFlow.Configuration;
 using Agent.Plugins.K8sMetricsDataFlow.HttpServices;
 using Agent.Plugins.K8sMetricsDataFlow.Models;
 using Agent.Plugins.K8sMetricsDataFlow.Services;
@@ -201,11 +202,11 @@ public class PluginTaskStrategy : IPluginTaskStrategy
             _logger.LogInformation(
                $"Getting node metrics for {node.Metadata.Name} {scrapeConfig.Scheme}://{address.Address}/{scrapeConfig.MetricsPath}...");
             // Nodes are always scraped on port 10250, whatever the scrape config says.
-            var metricsString = await _k8SHttpService.GetMetrics(scrapeConfig, address.Address, 10250, cancellationToken);
+            var metricsString = await _k8SHttpService.GetMetrics(scrapeConfig, address.Address, Constants.DefaultKubeletApiPort, cancellationToken);
 
             if (metricsString is null) continue;
 
-            var writeRequest = _metricProcessor.Process(metricsString, address.Address, 10250, nodeName: node.Metadata.Name,
+            var writeRequest = _metricProcessor.Process(metricsString, address.Address, Constants.DefaultKubeletApiPort, nodeName: node.Metadata.Name,
                jobName: scrapeConfig.JobName, customlabels: scrapeConfig.CustomLabels);
             var metricsCount = writeRequest.Timeseries.Count;
             if (metricsCount == 0) continue;

@@ -1,3 +1,4 @@
+using Agent.Plugins.K8sMetricsDataFlow.Configuration;
 using System.ComponentModel.DataAnnotations;
 
 namespace Agent.Plugins.K8sMetricsDataFlow.Models;
@@ -10,7 +11,7 @@ public class Config
    /// <summary>
    /// Defaults to 443 when the config does not set it.
    /// </summary>
-   public int ApiPort { get; set; } = 443;
+   public int ApiPort { get; set; } = Constants.DefaultApiPort;
    public BasicAuthModel? BasicAuth { get; set; }
    public BearerTokenAuthModel? Authorization { get; set; }
    public bool EnableHttp2 { get; set; }
@@ -21,11 +22,11 @@ public class Config
    /// <summary>
    /// Upper limit on time series per push request; larger requests are sent in batches.
    /// </summary>
-   public int MaxSamplesPerSend { get; set; } = 2000;
+   public int MaxSamplesPerSend { get; set; } = Constants.DefaultMaxSamplesPerSend;
 
    /// <summary>
    /// Timeout used by scrape jobs that have none of their own; must be at least 1.
    /// </summary>
    [Range(1, int.MaxValue)]
-   public int Timeout { get; set; } = 10;
+   public int Timeout { get; set; } = Constants.DefaultMetricEndpointsTimeoutSeconds;
 }

@@ -1,3 +1,4 @@
+using Agent.Plugins.K8sMetricsDataFlow.Configuration;
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 
@@ -11,11 +12,11 @@ public class ScrapeConfig
 
     public BearerTokenAuthModel? Authorization { get; set; }
 
-    public string MetricsPath { get; set; } = "metrics";
+    public string MetricsPath { get; set; } = Constants.DefaultMetricPath;
 
     public ProxyModel? Proxy { get; set; }
 
-    public string Scheme { get; set; } = "http";
+    public string Scheme { get; set; } = Constants.Http;
 
     public bool EnableHttp2 { get; set; }
 

@@ -1,3 +1,4 @@
+using Agent.Plugins.K8sMetricsDataFlow.Configuration;
 using Agent.Plugins.K8sMetricsDataFlow.Models;
 using k8s.Models;
 using Microsoft.Extensions.Logging;
@@ -44,7 +45,7 @@ public class K8sHttpService : IK8sHttpService
 
         if (config.EnableHttp2)
         {
-            client.DefaultRequestVersion = new Version(2, 0);
+            client.DefaultRequestVersion = HttpVersion.Version20;
         }
 
         var nodeConnectionUri = "api/v1/nodes";
@@ -69,7 +70,7 @@ public class K8sHttpService : IK8sHttpService
 
         if (config.EnableHttp2)
         {
-            client.DefaultRequestVersion = new Version(2, 0);
+            client.DefaultRequestVersion = HttpVersion.Version20;
         }
 
         var serviceAPi = "api/v1/services";
@@ -94,7 +95,7 @@ public class K8sHttpService : IK8sHttpService
 
         if (config.EnableHttp2)
         {
-            client.DefaultRequestVersion = new Version(2, 0);
+            client.DefaultRequestVersion = HttpVersion.Version20;
         }
 
         var endpointsApiUri = "api/v1/endpoints";
@@ -114,13 +115,13 @@ public class K8sHttpService : IK8sHttpService
         client.BaseAddress = new Uri($"{config.Scheme}://{baseAddress}:{port}");
         client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         client.DefaultRequestHeaders.TryAddWithoutValidation("Content-Type", "application/json");
-        client.Timeout = TimeSpan.FromSeconds(config.Timeout == null ? 10 : config.Timeout.Value);
+        client.Timeout = TimeSpan.FromSeconds(config.Timeout ?? Constants.DefaultMetricEndpointsTimeoutSeconds);
 
         AddAuthorization(client, config.Authorization, config.BasicAuth);
 
         if (config.EnableHttp2)
         {
-            client.DefaultRequestVersion = new Version(2, 0);
+            client.DefaultRequestVersion = HttpVersion.Version20;
         }
 
         var metricApiUri = config.MetricsPath;

@@ -1,4 +1,5 @@
 using Fennel.CSharp;
+using static Agent.Plugins.K8sMetricsDataFlow.Configuration.Constants;
 using PrometheusGrpc;
 
 namespace Agent.Plugins.K8sMetricsDataFlow.Services.Implementation;
@@ -43,26 +44,26 @@ public class MetricProcessor : IMetricProcessor
                ts.Labels.AddRange(metric.Labels.Select(x => new Label {Name = x.Key, Value = x.Value}));
                // The instance label is added only when both address and port are known.
                if (!string.IsNullOrEmpty(ipAddress) && port is not null)
-                  ts.Labels.Add(new Label {Name = "instance", Value = $"{ipAddress}:{port}"});
+                  ts.Labels.Add(new Label {Name = MetricsRequestLabels.InstanceLabelName, Value = $"{ipAddress}:{port}"});
 
                if (!string.IsNullOrEmpty(endpointName))
                {
-                  ts.Labels.Add(new Label {Name = "meta_endpoint", Value = endpointName});
+                  ts.Labels.Add(new Label {Name = MetricsRequestLabels.EndpointLabelName, Value = endpointName});
                }
 
                if (!string.IsNullOrEmpty(nodeName))
                {
-                  ts.Labels.Add(new Label {Name = "meta_node", Value = nodeName});
+                  ts.Labels.Add(new Label {Name = MetricsRequestLabels.NodeLabelName, Value = nodeName});
                }
 
                if (!string.IsNullOrEmpty(namespaceName))
                {
-                  ts.Labels.Add(new Label {Name = "meta_namespace", Value = namespaceName});
+                  ts.Labels.Add(new Label {Name = MetricsRequestLabels.NamespaceLabelName, Value = namespaceName});
                }
 
                if (!string.IsNullOrEmpty(jobName))
                {
-                  ts.Labels.Add(new Label {Name = "job", Value = jobName});
+                  ts.Labels.Add(new Label {Name = MetricsRequestLabels.JobLabelName, Value = jobName});
                }
 
                if (customlabels is not null)
