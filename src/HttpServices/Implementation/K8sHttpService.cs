@@ -48,8 +48,7 @@ public class K8sHttpService : IK8sHttpService
             client.DefaultRequestVersion = HttpVersion.Version20;
         }
 
-        var nodeConnectionUri = "api/v1/nodes";
-        using var response = await client.GetAsync(nodeConnectionUri, cancellationToken);
+        using var response = await client.GetAsync("api/v1/nodes", cancellationToken);
         response.EnsureSuccessStatusCode();
         var nodesData = await response.Content.ReadAsStringAsync(cancellationToken);
 
@@ -73,8 +72,7 @@ public class K8sHttpService : IK8sHttpService
             client.DefaultRequestVersion = HttpVersion.Version20;
         }
 
-        var serviceAPi = "api/v1/services";
-        using var response = await client.GetAsync(serviceAPi, cancellationToken);
+        using var response = await client.GetAsync("api/v1/services", cancellationToken);
         response.EnsureSuccessStatusCode();
         var serviceData = await response.Content.ReadAsStringAsync(cancellationToken);
 
@@ -98,8 +96,7 @@ public class K8sHttpService : IK8sHttpService
             client.DefaultRequestVersion = HttpVersion.Version20;
         }
 
-        var endpointsApiUri = "api/v1/endpoints";
-        using var response = await client.GetAsync(endpointsApiUri, cancellationToken);
+        using var response = await client.GetAsync("api/v1/endpoints", cancellationToken);
         response.EnsureSuccessStatusCode();
         var endpointsData = await response.Content.ReadAsStringAsync(cancellationToken);
 
@@ -109,8 +106,7 @@ public class K8sHttpService : IK8sHttpService
 
     public async Task<string?> GetMetrics(ScrapeConfig config, string baseAddress, int port, CancellationToken cancellationToken)
     {
-        var handler = ConfigureHttpClientHandler(config.TlsConfig, config.FollowRedirects, config.Proxy);
-        using var client = new HttpClient(handler, true);
+        using var client = new HttpClient(ConfigureHttpClientHandler(config.TlsConfig, config.FollowRedirects, config.Proxy), true);
 
         client.BaseAddress = new Uri($"{config.Scheme}://{baseAddress}:{port}");
         client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -124,10 +120,9 @@ public class K8sHttpService : IK8sHttpService
             client.DefaultRequestVersion = HttpVersion.Version20;
         }
 
-        var metricApiUri = config.MetricsPath;
         try
         {
-            using var response = await client.GetAsync(metricApiUri, cancellationToken);
+            using var response = await client.GetAsync(config.MetricsPath, cancellationToken);
             response.EnsureSuccessStatusCode();
 
             return await response.Content.ReadAsStringAsync(cancellationToken);
@@ -170,7 +165,7 @@ public class K8sHttpService : IK8sHttpService
             }
             catch (Exception ex)
             {
-                _logger.LogInformation($"Exception while adding ssl certificate: " + ex.Message);
+                _logger.LogInformation("Exception while adding ssl certificate: " + ex.Message);
             }
         }
 

@@ -1,6 +1,6 @@
 using Fennel.CSharp;
-using static Agent.Plugins.K8sMetricsDataFlow.Configuration.Constants;
 using PrometheusGrpc;
+using static Agent.Plugins.K8sMetricsDataFlow.Configuration.Constants;
 
 namespace Agent.Plugins.K8sMetricsDataFlow.Services.Implementation;
 
@@ -82,12 +82,7 @@ public class MetricProcessor : IMetricProcessor
          }
       }
 
-      if (writeRequest.Timeseries is null || !writeRequest.Timeseries.Any())
-      {
-         // Output with no parsable metric lines gives an empty request, which callers skip.
-         return writeRequest;
-      }
-
+      // Output with no parsable metric lines gives an empty request, which callers skip.
       return writeRequest;
    }
 }
