@@ -57,7 +57,7 @@ public class PluginTaskStrategy : IPluginTaskStrategy
       // Nodes are discovered once and shared by all node-search configs, so the Kubernetes API is
       // called at most once per run for nodes.
       var nodeSearchConfigs = scrapeConfigs.Where(x => x.JobKind == JobKinds.NodeSearch);
-      if (nodeSearchConfigs != null && nodeSearchConfigs.Any())
+      if (nodeSearchConfigs.Any())
       {
          var nodes = await DiscoverNodes(config, streamKey, userspaceId, cancellationToken);
          foreach (var nodeConf in nodeSearchConfigs)
@@ -71,7 +71,7 @@ public class PluginTaskStrategy : IPluginTaskStrategy
       }
 
       var endpointSearchConfigs = scrapeConfigs.Where(x => x.JobKind == JobKinds.EndpointSearch);
-      if (endpointSearchConfigs != null && endpointSearchConfigs.Any())
+      if (endpointSearchConfigs.Any())
       {
          // Services and endpoints are both fetched once and then matched per config; endpoints
          // without a matching service are dropped.
@@ -147,8 +147,7 @@ public class PluginTaskStrategy : IPluginTaskStrategy
 
    private List<V1Endpoints> Filter(IEnumerable<V1Endpoints> endpointList, List<V1Service> services)
    {
-      var endpoints = new List<V1Endpoints>(endpointList);
-      endpoints = endpoints
+      var endpoints = endpointList
                                 .Where(e => services
                                                       .Any(x =>
                                                                  x.Metadata.Name == e.Metadata.Name &&
@@ -171,7 +170,6 @@ public class PluginTaskStrategy : IPluginTaskStrategy
       {
          services = serviceList
             .Where(x => namespaceSelector.Contains(x.Metadata.NamespaceProperty))
-            .Select(x => x)
             .ToList();
          _logger.LogInformation($"{services.Count} services were filtered by namespace.");
       }
@@ -181,7 +179,6 @@ public class PluginTaskStrategy : IPluginTaskStrategy
       {
          services = services
             .Where(x => x.Metadata.Labels is not null && x.Metadata.Labels.Intersect(labelSelector).Any())
-            .Select(x => x)
             .ToList();
          _logger.LogInformation($"{services.Count} services were filtered by labels.");
       }
@@ -260,8 +257,7 @@ public class PluginTaskStrategy : IPluginTaskStrategy
       var nodes = (await _k8SHttpService.GetNodeList(config, cancellationToken)).Items;
       if (!nodes.Any())
       {
-         var message = "Node-type targets were not detected.";
-         _logger.LogInformation(message);
+         _logger.LogInformation("Node-type targets were not detected.");
          return new List<V1Node>();
       }
 
@@ -276,8 +272,7 @@ public class PluginTaskStrategy : IPluginTaskStrategy
       var services = (await _k8SHttpService.GetServiceList(config, cancellationToken)).Items;
       if (!services.Any())
       {
-         var message = "Service-type targets were not detected.";
-         _logger.LogInformation(message);
+         _logger.LogInformation("Service-type targets were not detected.");
          return new List<V1Service>();
       }
 
@@ -292,8 +287,7 @@ public class PluginTaskStrategy : IPluginTaskStrategy
       var endpoints = (await _k8SHttpService.GetEndpointsList(config, cancellationToken)).Items;
       if (!endpoints.Any())
       {
-         var message = "Endpoint-type targets were not detected.";
-         _logger.LogInformation(message);
+         _logger.LogInformation("Endpoint-type targets were not detected.");
          return new List<V1Endpoints>();
       }
 
