@@ -5,7 +5,7 @@ namespace Agent.Plugins.K8sMetricsDataFlow.HttpServices;
 
 public interface IK8sHttpService
 {
-    Task<string> GetMetrics(ScrapeConfig config, string baseAddress, int port, CancellationToken cancellationToken);
+    Task<string?> GetMetrics(ScrapeConfig config, string baseAddress, int port, CancellationToken cancellationToken);
 
     Task<V1NodeList> GetNodeList(Config config, CancellationToken cancellationToken);
 
