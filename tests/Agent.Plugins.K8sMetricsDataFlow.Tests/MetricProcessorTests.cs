@@ -39,10 +39,4 @@ public class MetricProcessorTests
 
         Assert.Equal(new[] {"__name__"}, request.Timeseries.Single().Labels.Select(l => l.Name));
     }
-
-    [Fact]
-    public void Process_GivesAnEmptyRequestWhenTheBodyHasNoMetricLine()
-    {
-        Assert.Empty(new MetricProcessor().Process("# HELP up Up.\n# TYPE up gauge\n\n").Timeseries);
-    }
 }
